@@ -1,0 +1,113 @@
+using Microsoft.Web.WebView2.WinForms;
+using Microsoft.Win32;
+using System;
+using System.Collections.Concurrent;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Linq;
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Runtime.Serialization.Json;
+using System.Runtime.Versioning;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using System.Threading;
+using System.Web;
+using System.Web.Script.Serialization;
+using System.Web.UI;
+using System.Web.Util;
+using System.Windows.Forms;
+
+internal static class Program
+{
+	internal const string ProductName = "JumpGuide Game Overlay";
+
+	[STAThread]
+	private static void Main(string[] args)
+	{
+		WindowsStartup windowsStartup = new WindowsStartup(Application.ExecutablePath, "Software\\Microsoft\\Windows\\CurrentVersion\\Run");
+		// Handled before the mutex is taken, so startup can be removed even while another instance
+		// is running.
+		if (Array.IndexOf(args, "--remove-startup") >= 0)
+		{
+			windowsStartup.SetEnabled(value: false);
+			return;
+		}
+		bool flag = Array.IndexOf(args, "--background") >= 0;
+		bool createdNew = default(bool);
+		bool restartRequested = false;
+		using (new Mutex(initiallyOwned: true, "Local\\SCGPS-Tablet", out createdNew))
+		{
+			if (!createdNew)
+			{
+				// A background launch never raises the running window; it just quits.
+				if (flag)
+				{
+					return;
+				}
+				IntPtr intPtr = Native.FindWindow(null, "JumpGuide Game Overlay");
+				if (intPtr == IntPtr.Zero)
+				{
+					intPtr = Native.FindWindow(null, "SC GPS");
+				}
+				if (intPtr != IntPtr.Zero)
+				{
+					Native.PostMessage(intPtr, 32869u, IntPtr.Zero, IntPtr.Zero);
+				}
+				return;
+			}
+			// Must run before any window is created for the awareness to apply.
+			Native.SetProcessDpiAwarenessContext((IntPtr)(-4));
+			Application.EnableVisualStyles();
+			Application.SetCompatibleTextRenderingDefault(defaultValue: false);
+			using (Tablet tablet = new Tablet(Array.IndexOf(args, "--demo") >= 0, windowsStartup))
+			{
+				if (!flag)
+				{
+					Application.Run(tablet);
+				}
+				else
+				{
+					using (ApplicationContext context = new ApplicationContext())
+					{
+						// The form isn't the loop's main form, so closing it must end the context
+						// itself.
+						tablet.FormClosed += delegate
+						{
+							context.ExitThread();
+						};
+						EventHandler idle = null;
+						// Unsubscribes first so the background start runs once, after the message
+						// loop is running.
+						idle = delegate
+						{
+							Application.Idle -= idle;
+							tablet.StartInBackground();
+						};
+						Application.Idle += idle;
+						Application.Run(context);
+					}
+				}
+				restartRequested = tablet.RestartRequested;
+			}
+		}
+		// Relaunch only after the mutex is disposed, otherwise the new process would find it held
+		// and exit at once.
+		if (restartRequested)
+		{
+			try
+			{
+				_ = Process.Start(new ProcessStartInfo(Application.ExecutablePath)
+				{
+					UseShellExecute = false
+				});
+			}
+			catch (Win32Exception)
+			{
+				_ = MessageBox.Show("Open JumpGuide Game Overlay from Start to use the new data.", "JumpGuide Game Overlay");
+			}
+		}
+	}
+}
