@@ -57,7 +57,7 @@ internal sealed class CatalogUpdates : IDisposable
     internal long RejectedRevision { get; private set; }
 
     internal CatalogUpdates(string appFolder, string profileFolder, Version appVersion)
-        : this(appFolder, profileFolder, appVersion, new Uri("https://catalog-host.example/downloads/game-overlay-data/"), new HttpClientHandler {
+        : this(appFolder, profileFolder, appVersion, new Uri(Environment.GetEnvironmentVariable("OVERLAY_CATALOG_ROOT") ?? "https://catalog-host.example/downloads/game-overlay-data/"), new HttpClientHandler {
             AllowAutoRedirect = false,
             AutomaticDecompression = DecompressionMethods.None,
             UseCookies = false,

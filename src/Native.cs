@@ -10,6 +10,9 @@ using System.Windows.Forms;
 internal static class Native {
   internal const uint ForegroundEvent = 3;
   internal const int OpenTabletMessage = 0x8065;
+  internal const int WM_NCHITTEST = 0x0084;
+  internal const int WM_LBUTTONDOWN = 0x0201;
+  internal const int WM_LBUTTONUP = 0x0202;
 
   [DllImport("user32.dll")] internal static extern IntPtr SetWinEventHook(uint eventMin, uint eventMax, IntPtr module, WinEventCallback callback, uint processId, uint threadId, uint flags);
   [DllImport("user32.dll")] internal static extern bool UnhookWinEvent(IntPtr hook);

@@ -32,7 +32,7 @@ internal static class Program
 		// is running.
 		if (Array.IndexOf(args, "--remove-startup") >= 0)
 		{
-			windowsStartup.SetEnabled(value: false);
+			windowsStartup.SetEnabled(enabled: false);
 			return;
 		}
 		bool flag = Array.IndexOf(args, "--background") >= 0;
@@ -54,7 +54,7 @@ internal static class Program
 				}
 				if (intPtr != IntPtr.Zero)
 				{
-					Native.PostMessage(intPtr, 32869u, IntPtr.Zero, IntPtr.Zero);
+					Native.PostMessage(intPtr, Native.OpenTabletMessage, IntPtr.Zero, IntPtr.Zero);
 				}
 				return;
 			}

@@ -25,7 +25,7 @@ internal sealed class ReleaseCheck {
 
 internal static class ReleaseFeed {
     internal const string DownloadPage = "https://overlay-downloads.example/game-overlay#download";
-    private const string FeedUrl = "https://overlay-downloads.example/downloads/sc-gps/manual-release.json";
+    private static readonly string FeedUrl = Environment.GetEnvironmentVariable("OVERLAY_RELEASE_FEED") ?? "https://overlay-downloads.example/downloads/sc-gps/manual-release.json";
     private const int ManifestLimit = 65536;
     private static readonly HttpClient client = CreateClient();
 

@@ -89,18 +89,18 @@ internal sealed class FlightStepButton : LayeredHud {
     protected override void WndProc(ref Message message) {
         // A hit-test on an armed button that can no longer be clicked returns it
         // to its click-through state.
-        if (message.Msg == NativeMethods.WM_NCHITTEST && armed &&
+        if (message.Msg == Native.WM_NCHITTEST && armed &&
             !canClick()) {
             SetArmed(false);
         }
-        if (message.Msg == NativeMethods.WM_LBUTTONDOWN ||
+        if (message.Msg == Native.WM_LBUTTONDOWN ||
             message.Msg == WM_LBUTTONDBLCLK) {
             // A double-click never starts a press, and both messages are consumed here rather than
             // passed to the base.
-            pressed = message.Msg == NativeMethods.WM_LBUTTONDOWN && armed && canClick();
+            pressed = message.Msg == Native.WM_LBUTTONDOWN && armed && canClick();
             return;
         }
-        if (message.Msg == NativeMethods.WM_LBUTTONUP) {
+        if (message.Msg == Native.WM_LBUTTONUP) {
             // The click is decided on release. The cursor must still be inside, and canClick is
             // checked again at that moment.
             bool click = pressed && armed && Bounds.Contains(Cursor.Position) &&

@@ -1,0 +1,1 @@
+internal sealed class PositionClipboard { internal bool ShouldRead(uint s, bool r) => r; internal string Inspect(uint s, string t, long n, out string c, out long a) { c = null; a = 0; return "empty"; } internal bool TryReplay(bool e, long n, out string c, out long a) { c = null; a = 0; return false; } }
