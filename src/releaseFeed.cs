@@ -67,7 +67,7 @@ internal static class ReleaseFeed {
             if (raw == null) return new ReleaseCheck("no-release");
             if (!(raw is System.Collections.Generic.Dictionary<string, object>))
                 return new ReleaseCheck("unavailable");
-            release = serializer.ConvertToType<PublicRelease>(raw);
+            release = serializer.Deserialize<PublicRelease>(serializer.Serialize(raw));
         } catch (ArgumentException) {
             return new ReleaseCheck("unavailable");
         } catch (InvalidOperationException) {
