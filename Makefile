@@ -11,4 +11,4 @@ build:
 	$(MAKE) -C stubs/game
 
 test: build
-	mono $(PACKAGES)/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe $(TESTS)/Overlay.Tests.dll -parallel none
+	mono $(PACKAGES)/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe $(TESTS)/Overlay.Tests.dll -parallel none -noshadow
