@@ -34,8 +34,8 @@ public sealed class GameTests
         internal Session(bool labels = false)
         {
             Directory.CreateDirectory(Folder);
-            if (labels) { Run("cp", "-r " + Path.Combine(OverlayApp.RepoRoot, "stubs", "servers", "data") + " " + Folder); }
-            Run("python3", Path.Combine(OverlayApp.RepoRoot, "stubs", "game", "make-install.py") + " " + Folder + (labels ? " " + Folder + "/data" : ""));
+            if (labels) { OverlayApp.Run("cp", "-r " + Path.Combine(OverlayApp.RepoRoot, "stubs", "servers", "data") + " " + Folder); }
+            OverlayApp.Run("python3", Path.Combine(OverlayApp.RepoRoot, "stubs", "game", "make-install.py") + " " + Folder + (labels ? " " + Folder + "/data" : ""));
         }
 
         internal string Live { get { return Path.Combine(Folder, "StarCitizen", "LIVE"); } }
@@ -63,7 +63,7 @@ public sealed class GameTests
         internal void StartGame(string label = "")
         {
             Spawn(Path.Combine(Live, "Bin64", "StarCitizen.exe"), "\"" + label + "\"");
-            WaitUntil(() => (Window = Run("xdotool", "search --onlyvisible --name \"^Star Citizen$\"")).Length > 0, "the game window");
+            WaitUntil(() => (Window = OverlayApp.Run("xdotool", "search --onlyvisible --name \"^Star Citizen$\"")).Length > 0, "the game window");
         }
 
         internal Process Spawn(string file, string arguments)
@@ -81,7 +81,7 @@ public sealed class GameTests
         {
             Page.Post(new { type = "hide" });
             Page.WaitFor("console-presentation", m => !(bool)m["visible"]);
-            Run("xdotool", "windowfocus " + Window);
+            OverlayApp.Run("xdotool", "windowfocus " + Window);
             Thread.Sleep(300);
             WaitUntil(() => Page.Received.Last(m => Type(m) == "hotkey-settings")["glass"] is Dictionary<string, object> glass
                 && !(bool)glass["paused"], "the game in front");
@@ -105,7 +105,7 @@ public sealed class GameTests
 
         public void Dispose()
         {
-            Run("xdotool", "keyup f");
+            OverlayApp.Run("xdotool", "keyup f");
             if (App != null) { App.Dispose(); }
             foreach (Process process in Started)
             {
@@ -122,7 +122,7 @@ public sealed class GameTests
         using (Session session = Session.Start())
         {
             session.InFront();
-            Run("xdotool", "key Return");
+            OverlayApp.Run("xdotool", "key Return");
             string position = (string)session.Page.WaitFor("snapshot")["text"];
             Assert.Equal(ClipboardText(), position);
             Assert.StartsWith("Coordinates: x:", position);
@@ -152,14 +152,14 @@ public sealed class GameTests
             session.Page.WaitFor("console-presentation", m => (bool)m["visible"] && (bool)m["inGame"]);
             Hold("Insert");
             session.Page.WaitFor("console-presentation", m => !(bool)m["visible"]);
-            WaitUntil(() => Run("xdotool", "getwindowfocus") == session.Window, "the focus back on the game");
+            WaitUntil(() => OverlayApp.Run("xdotool", "getwindowfocus") == session.Window, "the focus back on the game");
 
             Hold("Insert");
             session.Page.WaitFor("console-presentation", m => (bool)m["visible"] && (bool)m["inGame"]);
             session.Spawn("xmessage", "elsewhere");
             string elsewhere = VisibleWindow("xmessage");
             Stopwatch blurred = Stopwatch.StartNew();
-            Run("xdotool", "windowfocus " + elsewhere);
+            OverlayApp.Run("xdotool", "windowfocus " + elsewhere);
             session.Page.WaitFor("console-presentation", m => !(bool)m["visible"]);
             Assert.True(blurred.ElapsedMilliseconds >= 450);
         }
@@ -178,9 +178,9 @@ public sealed class GameTests
             });
             VisibleWindow("JumpGuide Game Overlay HUD");
             Rectangle next = Geometry(VisibleWindow("Next step"));
-            Run("xdotool", "mousemove " + (next.X + next.Width / 2) + " " + (next.Y + next.Height / 2) + " keydown f");
+            OverlayApp.Run("xdotool", "mousemove " + (next.X + next.Width / 2) + " " + (next.Y + next.Height / 2) + " keydown f");
             Thread.Sleep(300);
-            Run("xdotool", "click 1 sleep 0.4 click 1 sleep 1 keyup f");
+            OverlayApp.Run("xdotool", "click 1 sleep 0.4 click 1 sleep 1 keyup f");
             Dictionary<string, object> step = session.Page.WaitFor("hud-route-step");
             Assert.Equal("next", step["direction"]);
             Assert.Equal("route-1:0", step["stepToken"]);
@@ -197,7 +197,7 @@ public sealed class GameTests
             session.Page.Post(new { type = "place-hud" });
             Rectangle preview = Geometry(VisibleWindow("Move JumpGuide Game Overlay HUD"));
             // Enter would press the focused Cancel button, so Save position is clicked.
-            Run("xdotool", "key Left Left Down mousemove " + (preview.Right - 49) + " " + (preview.Bottom - 18) + " click 1");
+            OverlayApp.Run("xdotool", "key Left Left Down mousemove " + (preview.Right - 49) + " " + (preview.Bottom - 18) + " click 1");
             Dictionary<string, object> placed = session.Page.WaitFor("hud-placement");
             HudAnchor moved = HudAnchor.FromLocation(Geometry(session.Window),
                 new Size(preview.Width, preview.Height - 38), new Point(preview.X - 2, preview.Y + 1));
@@ -206,7 +206,7 @@ public sealed class GameTests
 
             session.Page.Post(new { type = "place-hud" });
             VisibleWindow("Move JumpGuide Game Overlay HUD");
-            Assert.True((bool)session.After(() => Run("xdotool", "key Escape"), "console-presentation")["visible"]);
+            Assert.True((bool)session.After(() => OverlayApp.Run("xdotool", "key Escape"), "console-presentation")["visible"]);
             Assert.Single(session.Page.Received, m => Type(m) == "hud-placement");
         }
     }
@@ -231,7 +231,7 @@ public sealed class GameTests
         using (Session session = new Session(true))
         {
             string root = session.Folder;
-            Run("python3", Path.Combine(OverlayApp.RepoRoot, "stubs", "servers", "publish.py") + " " + root + "/out --data " + root + "/data --revision 900000001");
+            OverlayApp.Run("python3", Path.Combine(OverlayApp.RepoRoot, "stubs", "servers", "publish.py") + " " + root + "/out --data " + root + "/data --revision 900000001");
             TcpListener probe = new TcpListener(System.Net.IPAddress.Loopback, 0);
             probe.Start();
             int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
@@ -284,7 +284,7 @@ public sealed class GameTests
             string line = null;
             for (int count = 1; count <= 2; count++)
             {
-                Run("xdotool", "key Return");
+                OverlayApp.Run("xdotool", "key Return");
                 WaitUntil(() => File.Exists(Path.Combine(session.Live, "Game.log"))
                     && File.ReadAllLines(Path.Combine(session.Live, "Game.log")).Length == count, "a Game.log line");
                 line = File.ReadAllLines(Path.Combine(session.Live, "Game.log")).Last();
@@ -311,24 +311,24 @@ public sealed class GameTests
     /// </summary>
     private static void Hold(string key)
     {
-        Run("xdotool", "keydown " + key + " sleep 0.15 keyup " + key + " sleep 0.5");
+        OverlayApp.Run("xdotool", "keydown " + key + " sleep 0.15 keyup " + key + " sleep 0.5");
     }
 
     private static string ClipboardText()
     {
-        return Run("timeout", "5 xclip -o -selection clipboard");
+        return OverlayApp.Run("timeout", "5 xclip -o -selection clipboard");
     }
 
     private static string VisibleWindow(string title)
     {
         string window = null;
-        WaitUntil(() => (window = Run("xdotool", "search --onlyvisible --name \"^" + title + "$\"").Split('\n')[0]).Length > 0, title);
+        WaitUntil(() => (window = OverlayApp.Run("xdotool", "search --onlyvisible --name \"^" + title + "$\"").Split('\n')[0]).Length > 0, title);
         return window;
     }
 
     private static Rectangle Geometry(string window)
     {
-        Dictionary<string, int> shell = Run("xdotool", "getwindowgeometry --shell " + window).Split('\n')
+        Dictionary<string, int> shell = OverlayApp.Run("xdotool", "getwindowgeometry --shell " + window).Split('\n')
             .Select(line => line.Split('=')).ToDictionary(pair => pair[0], pair => int.Parse(pair[1]));
         return new Rectangle(shell["X"], shell["Y"], shell["WIDTH"], shell["HEIGHT"]);
     }
@@ -340,26 +340,6 @@ public sealed class GameTests
         {
             if (elapsed.ElapsedMilliseconds > milliseconds) { throw new TimeoutException("Timed out waiting for " + what); }
             Thread.Sleep(100);
-        }
-    }
-
-    /// <summary>
-    /// Runs a command to its end and gives its trimmed output. A busy Xvfb refuses a connection now
-    /// and then, so a command that could not open the display is run again.
-    /// </summary>
-    private static string Run(string file, string arguments)
-    {
-        for (int attempt = 1; ; attempt++)
-        {
-            using (Process process = Process.Start(new ProcessStartInfo(file, arguments)
-                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
-            {
-                System.Threading.Tasks.Task<string> error = process.StandardError.ReadToEndAsync();
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                if (attempt < 10 && error.Result.Contains("open display")) { continue; }
-                return output.Trim();
-            }
         }
     }
 }

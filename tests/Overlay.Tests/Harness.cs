@@ -110,14 +110,23 @@ internal sealed class OverlayApp : IDisposable
 
     internal bool WaitForExit(int milliseconds) { return Process.WaitForExit(milliseconds); }
 
-    /// <summary>Runs a command (xdotool) and gives its output.</summary>
+    /// <summary>
+    /// Runs a command (xdotool) to its end and gives its trimmed output. A busy Xvfb refuses a connection now and
+    /// then, so a command that could not open the display is run again.
+    /// </summary>
     internal static string Run(string file, string arguments)
     {
-        using (Process process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+        for (int attempt = 1; ; attempt++)
         {
-            string text = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return text;
+            using (Process process = Process.Start(new ProcessStartInfo(file, arguments)
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                System.Threading.Tasks.Task<string> error = process.StandardError.ReadToEndAsync();
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                if (attempt < 10 && error.Result.Contains("open display")) { continue; }
+                return output.Trim();
+            }
         }
     }
 
