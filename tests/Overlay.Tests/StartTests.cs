@@ -1,4 +1,4 @@
-// End-to-end tests of the program's start: handshake, Windows startup, shortcuts, background start and quit.
+// End-to-end tests of the program's start: handshake, Windows startup, shortcuts, background start, open website and quit.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
