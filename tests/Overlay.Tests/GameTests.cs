@@ -63,7 +63,7 @@ public sealed class GameTests
         internal void StartGame(string label = "")
         {
             Spawn(Path.Combine(Live, "Bin64", "StarCitizen.exe"), "\"" + label + "\"");
-            WaitUntil(() => (Window = OverlayApp.Run("xdotool", "search --onlyvisible --name \"^Star Citizen$\"")).Length > 0, "the game window");
+            OverlayApp.WaitUntil(() => (Window = OverlayApp.Run("xdotool", "search --onlyvisible --name \"^Star Citizen$\"")).Length > 0, "the game window");
         }
 
         internal Process Spawn(string file, string arguments)
@@ -83,7 +83,7 @@ public sealed class GameTests
             Page.WaitFor("console-presentation", m => !(bool)m["visible"]);
             OverlayApp.Run("xdotool", "windowfocus " + Window);
             Thread.Sleep(300);
-            WaitUntil(() => Page.Received.Last(m => Type(m) == "hotkey-settings")["glass"] is Dictionary<string, object> glass
+            OverlayApp.WaitUntil(() => Page.Received.Last(m => Type(m) == "hotkey-settings")["glass"] is Dictionary<string, object> glass
                 && !(bool)glass["paused"], "the game in front");
         }
 
@@ -94,7 +94,7 @@ public sealed class GameTests
         {
             int before = Page.Received.Count(m => Type(m) == type);
             act();
-            WaitUntil(() => Page.Received.Count(m => Type(m) == type) > before, type);
+            OverlayApp.WaitUntil(() => Page.Received.Count(m => Type(m) == type) > before, type);
             return Page.Received.Where(m => Type(m) == type).ElementAt(before);
         }
 
@@ -130,7 +130,7 @@ public sealed class GameTests
             Process other = session.Spawn("sh", "-c \"exec xclip -quiet -selection clipboard 2>/dev/null\"");
             other.StandardInput.Write("not a position");
             other.StandardInput.Close();
-            WaitUntil(() => ClipboardText() == "not a position", "other clipboard text");
+            OverlayApp.WaitUntil(() => ClipboardText() == "not a position", "other clipboard text");
             session.Page.Post(new { type = "read-position-clipboard" });
             Assert.Equal("no-coordinates", session.Page.WaitFor("position-clipboard-empty")["reason"]);
 
@@ -152,12 +152,12 @@ public sealed class GameTests
             session.Page.WaitFor("console-presentation", m => (bool)m["visible"] && (bool)m["inGame"]);
             Hold("Insert");
             session.Page.WaitFor("console-presentation", m => !(bool)m["visible"]);
-            WaitUntil(() => OverlayApp.Run("xdotool", "getwindowfocus") == session.Window, "the focus back on the game");
+            OverlayApp.WaitUntil(() => OverlayApp.Run("xdotool", "getwindowfocus") == session.Window, "the focus back on the game");
 
             Hold("Insert");
             session.Page.WaitFor("console-presentation", m => (bool)m["visible"] && (bool)m["inGame"]);
             session.Spawn("xmessage", "elsewhere");
-            string elsewhere = VisibleWindow("xmessage");
+            string elsewhere = OverlayApp.VisibleWindow("xmessage");
             Stopwatch blurred = Stopwatch.StartNew();
             OverlayApp.Run("xdotool", "windowfocus " + elsewhere);
             session.Page.WaitFor("console-presentation", m => !(bool)m["visible"]);
@@ -176,8 +176,8 @@ public sealed class GameTests
                 type = "hud", stepToken = "route-1:0", canPrevious = false, canNext = true,
                 title = "Fly to Area18", detail = "1,204 km", direction = "↗", label = "STEP 1 OF 2",
             });
-            VisibleWindow("JumpGuide Game Overlay HUD");
-            Rectangle next = Geometry(VisibleWindow("Next step"));
+            OverlayApp.VisibleWindow("JumpGuide Game Overlay HUD");
+            Rectangle next = OverlayApp.Geometry(OverlayApp.VisibleWindow("Next step"));
             OverlayApp.Run("xdotool", "mousemove " + (next.X + next.Width / 2) + " " + (next.Y + next.Height / 2) + " keydown f");
             Thread.Sleep(300);
             OverlayApp.Run("xdotool", "click 1 sleep 0.4 click 1 sleep 1 keyup f");
@@ -195,17 +195,17 @@ public sealed class GameTests
         {
             session.InFront();
             session.Page.Post(new { type = "place-hud" });
-            Rectangle preview = Geometry(VisibleWindow("Move JumpGuide Game Overlay HUD"));
+            Rectangle preview = OverlayApp.Geometry(OverlayApp.VisibleWindow("Move JumpGuide Game Overlay HUD"));
             // Enter would press the focused Cancel button, so Save position is clicked.
             OverlayApp.Run("xdotool", "key Left Left Down mousemove " + (preview.Right - 49) + " " + (preview.Bottom - 18) + " click 1");
             Dictionary<string, object> placed = session.Page.WaitFor("hud-placement");
-            HudAnchor moved = HudAnchor.FromLocation(Geometry(session.Window),
+            HudAnchor moved = HudAnchor.FromLocation(OverlayApp.Geometry(session.Window),
                 new Size(preview.Width, preview.Height - 38), new Point(preview.X - 2, preview.Y + 1));
             Assert.Equal(moved.X, Convert.ToDouble(placed["x"]), 9);
             Assert.Equal(moved.Y, Convert.ToDouble(placed["y"]), 9);
 
             session.Page.Post(new { type = "place-hud" });
-            VisibleWindow("Move JumpGuide Game Overlay HUD");
+            OverlayApp.VisibleWindow("Move JumpGuide Game Overlay HUD");
             Assert.True((bool)session.After(() => OverlayApp.Run("xdotool", "key Escape"), "console-presentation")["visible"]);
             Assert.Single(session.Page.Received, m => Type(m) == "hud-placement");
         }
@@ -221,7 +221,7 @@ public sealed class GameTests
             Dictionary<string, object> scan = session.Page.WaitFor("mining-scan", m => (int)m["signature"] > 0, 30000);
             Assert.Equal(QuantaniumSignature, scan["signature"]);
             session.Page.Post(new { type = "mining-hud", generation = scan["generation"], title = "Quantanium", detail = "About 2,400 aUEC" });
-            VisibleWindow("JumpGuide Mining Estimate");
+            OverlayApp.VisibleWindow("JumpGuide Mining Estimate");
         }
     }
 
@@ -285,7 +285,7 @@ public sealed class GameTests
             for (int count = 1; count <= 2; count++)
             {
                 OverlayApp.Run("xdotool", "key Return");
-                WaitUntil(() => File.Exists(Path.Combine(session.Live, "Game.log"))
+                OverlayApp.WaitUntil(() => File.Exists(Path.Combine(session.Live, "Game.log"))
                     && File.ReadAllLines(Path.Combine(session.Live, "Game.log")).Length == count, "a Game.log line");
                 line = File.ReadAllLines(Path.Combine(session.Live, "Game.log")).Last();
                 session.Page.WaitFor("telemetry", m => (string)m["line"] == line);
@@ -317,29 +317,5 @@ public sealed class GameTests
     private static string ClipboardText()
     {
         return OverlayApp.Run("timeout", "5 xclip -o -selection clipboard");
-    }
-
-    private static string VisibleWindow(string title)
-    {
-        string window = null;
-        WaitUntil(() => (window = OverlayApp.Run("xdotool", "search --onlyvisible --name \"^" + title + "$\"").Split('\n')[0]).Length > 0, title);
-        return window;
-    }
-
-    private static Rectangle Geometry(string window)
-    {
-        Dictionary<string, int> shell = OverlayApp.Run("xdotool", "getwindowgeometry --shell " + window).Split('\n')
-            .Select(line => line.Split('=')).ToDictionary(pair => pair[0], pair => int.Parse(pair[1]));
-        return new Rectangle(shell["X"], shell["Y"], shell["WIDTH"], shell["HEIGHT"]);
-    }
-
-    private static void WaitUntil(Func<bool> condition, string what, int milliseconds = 15000)
-    {
-        Stopwatch elapsed = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (elapsed.ElapsedMilliseconds > milliseconds) { throw new TimeoutException("Timed out waiting for " + what); }
-            Thread.Sleep(100);
-        }
     }
 }

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -127,6 +128,30 @@ internal sealed class OverlayApp : IDisposable
                 if (attempt < 10 && error.Result.Contains("open display")) { continue; }
                 return output.Trim();
             }
+        }
+    }
+
+    internal static string VisibleWindow(string title)
+    {
+        string window = null;
+        WaitUntil(() => (window = OverlayApp.Run("xdotool", "search --onlyvisible --name \"^" + title + "$\"").Split('\n')[0]).Length > 0, title);
+        return window;
+    }
+
+    internal static Rectangle Geometry(string window)
+    {
+        Dictionary<string, int> shell = OverlayApp.Run("xdotool", "getwindowgeometry --shell " + window).Split('\n')
+            .Select(line => line.Split('=')).ToDictionary(pair => pair[0], pair => int.Parse(pair[1]));
+        return new Rectangle(shell["X"], shell["Y"], shell["WIDTH"], shell["HEIGHT"]);
+    }
+
+    internal static void WaitUntil(Func<bool> condition, string what, int milliseconds = 15000)
+    {
+        Stopwatch elapsed = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (elapsed.ElapsedMilliseconds > milliseconds) { throw new TimeoutException("Timed out waiting for " + what); }
+            Thread.Sleep(100);
         }
     }
 

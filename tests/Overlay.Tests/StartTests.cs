@@ -1,4 +1,4 @@
-// End-to-end tests of the program's start: handshake, Windows startup, shortcuts, background start, open website and quit.
+// End-to-end tests of the program's start: handshake, Windows startup, shortcuts, background and demo start, preferences, open website and quit.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -87,6 +87,36 @@ public class StartTests
             Page page = app.Ready();
             Assert.Equal(false, page.WaitFor("console-presentation")["visible"]);
             Assert.Equal("", OverlayApp.Run("xdotool", "search --onlyvisible --name \"JumpGuide Game Overlay\"").Trim());
+        }
+    }
+
+    [Fact]
+    public void DemoFlightShowsTheHudWithNoGame()
+    {
+        using (OverlayApp app = OverlayApp.Start("--demo"))
+        {
+            Page page = app.Ready();
+            Assert.Equal(true, page.WaitFor("host-ready")["startDemo"]);
+            page.Post(new
+            {
+                type = "hud", demo = true, stepToken = "", canPrevious = false, canNext = false,
+                title = "Fly to Area18", detail = "48.2 km", direction = "↑", label = "DEMO FLIGHT",
+            });
+            page.Post(new { type = "hide" });
+            OverlayApp.VisibleWindow("JumpGuide Game Overlay HUD");
+        }
+    }
+
+    [Fact]
+    public void WiderGlassPreferenceWidensTheConsole()
+    {
+        using (OverlayApp app = OverlayApp.Start())
+        {
+            Page page = app.Ready();
+            string console = OverlayApp.VisibleWindow("JumpGuide Game Overlay");
+            int before = OverlayApp.Geometry(console).Width;
+            page.Post(new { type = "preferences", glassWidth = 140 });
+            OverlayApp.WaitUntil(() => OverlayApp.Geometry(console).Width > before, "a wider console");
         }
     }
 
