@@ -134,13 +134,13 @@ internal sealed class OverlayApp : IDisposable
     internal static string VisibleWindow(string title)
     {
         string window = null;
-        WaitUntil(() => (window = OverlayApp.Run("xdotool", "search --onlyvisible --name \"^" + title + "$\"").Split('\n')[0]).Length > 0, title);
+        WaitUntil(() => (window = Run("xdotool", "search --onlyvisible --name \"^" + title + "$\"").Split('\n')[0]).Length > 0, title);
         return window;
     }
 
     internal static Rectangle Geometry(string window)
     {
-        Dictionary<string, int> shell = OverlayApp.Run("xdotool", "getwindowgeometry --shell " + window).Split('\n')
+        Dictionary<string, int> shell = Run("xdotool", "getwindowgeometry --shell " + window).Split('\n')
             .Select(line => line.Split('=')).ToDictionary(pair => pair[0], pair => int.Parse(pair[1]));
         return new Rectangle(shell["X"], shell["Y"], shell["WIDTH"], shell["HEIGHT"]);
     }

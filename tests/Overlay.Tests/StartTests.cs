@@ -133,7 +133,7 @@ public class StartTests
             string search = "search --onlyvisible --name \"JumpGuide Game Overlay\"";
             Assert.Single(OverlayApp.Run("xdotool", search).Split(new[] { '\n' }, System.StringSplitOptions.RemoveEmptyEntries));
             page.Post(new { type = "open-jumpguide" });
-            for (int wait = 0; wait < 100 && OverlayApp.Run("xdotool", search).Trim().Contains("\n") == false; wait++) { System.Threading.Thread.Sleep(100); }
+            OverlayApp.WaitUntil(() => OverlayApp.Run("xdotool", search).Contains("\n"), "a second window", 10000);
             Assert.Equal(2, OverlayApp.Run("xdotool", search).Split(new[] { '\n' }, System.StringSplitOptions.RemoveEmptyEntries).Length);
         }
     }
