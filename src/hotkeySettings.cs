@@ -96,7 +96,11 @@ internal sealed class HotkeySettings {
                     warnings.Add(slot.Name + " is using " + slot.Active.Label +
                         " because " + slot.Saved.Label + " is unavailable.");
             } else if (CanRegister(slot.Saved)) {
-                if (!slot.Saved.Matches(slot.Default) && Register(slot.Id, slot.Default)) {
+                // The default is a fallback only while no other slot has it saved or active.
+                if (!slot.Saved.Matches(slot.Default) && CanRegister(slot.Default) &&
+                    !Array.Exists(slots, other => other != slot &&
+                        (slot.Default.Matches(other.Saved) || slot.Default.Matches(other.Active))) &&
+                    Register(slot.Id, slot.Default)) {
                     slot.Activate(slot.Default);
                     warnings.Add(slot.Name + " is using " + slot.Default.Label +
                         " because " + slot.Saved.Label + " is unavailable.");
