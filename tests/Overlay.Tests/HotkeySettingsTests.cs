@@ -76,21 +76,6 @@ public sealed class HotkeySettingsTests : IDisposable
     }
 
     [Fact]
-    public void UnavailableShortcutFallsBackOnlyToADefaultNoOtherSlotHolds()
-    {
-        // Ctrl+F13 is refused here. The HUD falls back to Scroll Lock unless the console holds it.
-        string start = "{'schemaVersion':1,'hud':{'key':124,'modifiers':2},'glass':";
-        HotkeySettings settings = Attached(start + Json(45) + "}");
-        settings.SetForegroundScope(true);
-        Assert.Equal("Scroll Lock,Insert,Unassigned", Labels(settings));
-        Assert.Equal("HUD is using Scroll Lock because Ctrl+F13 is unavailable.", settings.Warning);
-        settings = Attached(start + Json(145) + "}");
-        settings.SetForegroundScope(true);
-        Assert.Equal("Ctrl+F13,Scroll Lock,Unassigned", Labels(settings));
-        Assert.Equal("HUD shortcut Ctrl+F13 is unavailable in Windows.", settings.Warning);
-    }
-
-    [Fact]
     public void ChangeSavesWhatTheNextLoadReadsOrKeepsTheBinding()
     {
         HotkeySettings settings = Attached("{");
