@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Windows.Forms;
 
 /// <summary>
 /// Shared Win32 entry points. Callers check the raw return values themselves.

@@ -1,23 +1,7 @@
-using Microsoft.Web.WebView2.WinForms;
-using Microsoft.Win32;
 using System;
-using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.IO.Compression;
-using System.Linq;
-using System.Net.Http;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
-using System.Runtime.Serialization.Json;
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Threading;
-using System.Web;
-using System.Web.Script.Serialization;
-using System.Web.UI;
-using System.Web.Util;
 using System.Windows.Forms;
 
 internal static class Program

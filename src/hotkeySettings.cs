@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Media;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Web.Script.Serialization;
