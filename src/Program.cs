@@ -11,7 +11,7 @@ internal static class Program
 	[STAThread]
 	private static void Main(string[] args)
 	{
-		WindowsStartup windowsStartup = new WindowsStartup(Application.ExecutablePath, "Software\\Microsoft\\Windows\\CurrentVersion\\Run");
+		WindowsStartup windowsStartup = new WindowsStartup(Application.ExecutablePath, WindowsStartup.RunKey);
 		// Handled before the mutex is taken, so startup can be removed even while another instance
 		// is running.
 		if (Array.IndexOf(args, "--remove-startup") >= 0)
@@ -19,26 +19,26 @@ internal static class Program
 			windowsStartup.SetEnabled(enabled: false);
 			return;
 		}
-		bool flag = Array.IndexOf(args, "--background") >= 0;
-		bool createdNew = default(bool);
+		bool background = Array.IndexOf(args, "--background") >= 0;
+		bool createdNew;
 		bool restartRequested = false;
 		using (new Mutex(initiallyOwned: true, "Local\\SCGPS-Tablet", out createdNew))
 		{
 			if (!createdNew)
 			{
 				// A background launch never raises the running window; it just quits.
-				if (flag)
+				if (background)
 				{
 					return;
 				}
-				IntPtr intPtr = Native.FindWindow(null, "JumpGuide Game Overlay");
-				if (intPtr == IntPtr.Zero)
+				IntPtr window = Native.FindWindow(null, ProductName);
+				if (window == IntPtr.Zero)
 				{
-					intPtr = Native.FindWindow(null, "SC GPS");
+					window = Native.FindWindow(null, "SC GPS");
 				}
-				if (intPtr != IntPtr.Zero)
+				if (window != IntPtr.Zero)
 				{
-					Native.PostMessage(intPtr, Native.OpenTabletMessage, IntPtr.Zero, IntPtr.Zero);
+					Native.PostMessage(window, Native.OpenTabletMessage, IntPtr.Zero, IntPtr.Zero);
 				}
 				return;
 			}
@@ -48,7 +48,7 @@ internal static class Program
 			Application.SetCompatibleTextRenderingDefault(defaultValue: false);
 			using (Tablet tablet = new Tablet(Array.IndexOf(args, "--demo") >= 0, windowsStartup))
 			{
-				if (!flag)
+				if (!background)
 				{
 					Application.Run(tablet);
 				}
@@ -83,14 +83,14 @@ internal static class Program
 		{
 			try
 			{
-				_ = Process.Start(new ProcessStartInfo(Application.ExecutablePath)
+				Process.Start(new ProcessStartInfo(Application.ExecutablePath)
 				{
 					UseShellExecute = false
 				});
 			}
 			catch (Win32Exception)
 			{
-				_ = MessageBox.Show("Open JumpGuide Game Overlay from Start to use the new data.", "JumpGuide Game Overlay");
+				MessageBox.Show("Open JumpGuide Game Overlay from Start to use the new data.", ProductName);
 			}
 		}
 	}
