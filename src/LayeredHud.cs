@@ -35,7 +35,7 @@ abstract class LayeredHud : Form {
   /// the game.
   /// </summary>
   protected override void WndProc(ref Message message) {
-    if (message.Msg == 0x84) message.Result = new IntPtr(PassPointerInput ? -1 : 1); // HTTRANSPARENT / HTCLIENT
+    if (message.Msg == Native.WM_NCHITTEST) message.Result = new IntPtr(PassPointerInput ? -1 : 1); // HTTRANSPARENT / HTCLIENT
     else if (message.Msg == 0x21) message.Result = new IntPtr(3); // MA_NOACTIVATE
     else base.WndProc(ref message);
   }

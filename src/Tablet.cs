@@ -32,10 +32,8 @@ internal sealed class Tablet : Form
     private const double GameConsoleTilt = 14;
     private const double GameConsolePerspective = 1.55;
     private const double GameConsoleScale = 0.92;
-    private const int ShowConsoleMessage = 0x8065;
     private const int HotkeyMessage = 0x0312;
     private const int ClipboardUpdateMessage = 0x031D;
-    private const uint EventSystemForeground = 3u;
     private const uint WinEventOutOfContext = 0u;
     private readonly string appFolder;
     private readonly JavaScriptSerializer json;
@@ -173,13 +171,13 @@ internal sealed class Tablet : Form
         scanSide = "center";
         scanTitle = "";
         scanDetail = "";
-        Text = "JumpGuide Game Overlay";
+        Text = Program.ProductName;
         Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
         trayMenu.Items.Add("Open Console", null, (object sender, EventArgs e) => OpenTablet());
         trayMenu.Items.Add("Exit JumpGuide", null, (object sender, EventArgs e) => Close());
         trayIcon = new NotifyIcon
         {
-            Text = "JumpGuide Game Overlay",
+            Text = Program.ProductName,
             Icon = Icon,
             ContextMenuStrip = trayMenu,
             Visible = true,
@@ -388,7 +386,7 @@ internal sealed class Tablet : Form
             MessageBox.Show(this,
                 "JumpGuide Console needs the Microsoft Edge WebView2 Runtime. " +
                 "Install or repair the Evergreen Runtime, then reopen JumpGuide.",
-                "JumpGuide Game Overlay");
+                Program.ProductName);
             Close();
         }
         catch (Exception exception)
@@ -396,7 +394,7 @@ internal sealed class Tablet : Form
             if (shuttingDown || IsDisposed) { return; }
             MessageBox.Show(this,
                 "JumpGuide Console could not start.\n\n" + exception.Message,
-                "JumpGuide Game Overlay");
+                Program.ProductName);
             Close();
         }
     }
@@ -448,8 +446,8 @@ internal sealed class Tablet : Form
         // Out-of-context hook for foreground changes in all processes, delivered through this
         // thread's message loop.
         foregroundHook = Native.SetWinEventHook(
-            EventSystemForeground,
-            EventSystemForeground,
+            Native.ForegroundEvent,
+            Native.ForegroundEvent,
             IntPtr.Zero,
             foregroundChanged,
             0,
@@ -475,7 +473,7 @@ internal sealed class Tablet : Form
 
     protected override void WndProc(ref Message message)
     {
-        if (message.Msg == ShowConsoleMessage)
+        if (message.Msg == Native.OpenTabletMessage)
         {
             OpenTablet();
             return;
@@ -500,18 +498,18 @@ internal sealed class Tablet : Form
     }
 
     /// <summary>
-    /// Id 9 toggles the flight HUD and id 10 toggles the console. Id 12 copies the position
+    /// HudId toggles the flight HUD and GlassId toggles the console. PositionId copies the position
     /// command, but only while the console or the game is foreground.
     /// </summary>
     private void ApplyHotkey(int id)
     {
-        if (id == 9)
+        if (id == HotkeySettings.HudId)
         {
             hudEnabled = !hudEnabled;
             Send(new { type = "hud-toggle", enabled = hudEnabled });
             RefreshHud();
         }
-        else if (id == 10)
+        else if (id == HotkeySettings.GlassId)
         {
             IntPtr foreground = Native.GetForegroundWindow();
             // Hides when the console, or the game it was opened over, is foreground. Otherwise it
@@ -525,7 +523,7 @@ internal sealed class Tablet : Form
                 OpenTablet(Native.WindowPid(foreground) == gamePid ? foreground : IntPtr.Zero);
             }
         }
-        else if (id == 12 && IsShortcutForeground(Native.GetForegroundWindow()))
+        else if (id == HotkeySettings.PositionId && IsShortcutForeground(Native.GetForegroundWindow()))
         {
             CopyPositionCommand(false);
         }
@@ -673,7 +671,7 @@ internal sealed class Tablet : Form
             MessageBox.Show(this,
                 "The Console shortcut " + shortcuts.GlassLabel + " is unavailable. " +
                 "Open the Console from the JumpGuide tray icon or Start.",
-                "JumpGuide Game Overlay");
+                Program.ProductName);
         }
         IntPtr target = consoleGame != IntPtr.Zero ? consoleGame : CurrentGameWindow();
         consoleGame = IntPtr.Zero;
@@ -972,10 +970,9 @@ internal sealed class Tablet : Form
                 // repeated ready from the same page does not replay the position.
                 bool firstReady = !ready;
                 ready = true;
-                string versionText = RunningVersion.ToString(3);
                 Send(new { type = "host-ready", startDemo,
                     hotkeys = shortcuts.Warning,
-                    appVersion = versionText,
+                    appVersion = RunningVersion.ToString(3),
                     activeCatalogRevision = catalogs.ActiveRevision,
                     catalogRecovery = catalogs.RecoveryNotice,
                     rejectedCatalogRevision = catalogs.RejectedRevision });
@@ -1134,7 +1131,7 @@ internal sealed class Tablet : Form
         {
             MessageBox.Show(this,
                 "Windows could not open JumpGuide in your browser.",
-                "JumpGuide Game Overlay");
+                Program.ProductName);
         }
     }
 
@@ -1214,7 +1211,7 @@ internal sealed class Tablet : Form
         string encoded = json.Serialize(message);
         try { web.CoreWebView2.PostWebMessageAsJson(encoded); }
         catch (InvalidOperationException) { ready = false; }
-        catch (System.Runtime.InteropServices.COMException) { ready = false; }
+        catch (COMException) { ready = false; }
     }
 
     /// <summary>
@@ -1455,8 +1452,8 @@ internal sealed class Tablet : Form
             bool available = IsHudStepContext()
                 && (canPreviousHudStep || canNextHudStep)
                 && hudStepToken.Length > 0;
-            // 38 px below the HUD is reserved for the step row when steps are available.
-            hud.Fit(area.Size, available ? 38 : 0);
+            // The step row's height is reserved below the HUD when steps are available.
+            hud.Fit(area.Size, available ? FlightStepButton.RowDesignHeight : 0);
             int stepHeight = available
                 ? FlightStepButton.RowHeight(hud.Width, area.Height - hud.Height)
                 : 0;
