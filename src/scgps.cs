@@ -35,7 +35,7 @@ internal sealed class FlightStepButton : LayeredHud {
     /// available height and never negative.
     /// </summary>
     internal static int RowHeight(int hudWidth, int availableHeight) {
-        return Math.Max(0, Math.Min(availableHeight, hudWidth * RowDesignHeight / 380));
+        return Math.Max(0, Math.Min(availableHeight, hudWidth * RowDesignHeight / FlightHud.PreviewWidth));
     }
     internal static Rectangle Place(Rectangle card, int rowHeight, bool next) {
         if (rowHeight < 2 || card.Width < 2) return Rectangle.Empty;
@@ -44,7 +44,7 @@ internal sealed class FlightStepButton : LayeredHud {
         int gap = Math.Max(1, rowHeight * 5 / RowDesignHeight);
         // Next aligns with the card's right edge and previous with its left edge, each 142/380 of
         // the card width.
-        int width = Math.Max(1, card.Width * DesignWidth / 380);
+        int width = Math.Max(1, card.Width * DesignWidth / FlightHud.PreviewWidth);
         return new Rectangle(next ? card.Right - width : card.Left, card.Bottom + gap,
             width, rowHeight - gap);
     }
@@ -109,7 +109,7 @@ internal sealed class FlightStepButton : LayeredHud {
 
     protected override void PaintLayer(Bitmap bitmap) {
         using (Graphics graphics = Graphics.FromImage(bitmap))
-        using (FontFamily design = new FontFamily("Segoe UI")) {
+        using (FontFamily family = new FontFamily("Segoe UI")) {
             graphics.Clear(Color.Transparent);
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
             graphics.ScaleTransform(bitmap.Width / (float)DesignWidth,
@@ -132,10 +132,10 @@ internal sealed class FlightStepButton : LayeredHud {
             // An available but unarmed button shows the "Hold F" hint and moves its label up from
             // 6 to 1 to make room.
             bool hold = available && !armed;
-            DrawGlyphs(graphics, text, design, FontStyle.Bold, 13f,
+            DrawGlyphs(graphics, text, family, FontStyle.Bold, 13f,
                 new RectangleF(4f, hold ? 1f : 6f, 134f, 21f),
                 available ? White : Color.Silver, 0f, true);
-            if (hold) DrawGlyphs(graphics, "Hold F", design, FontStyle.Regular, 10f,
+            if (hold) DrawGlyphs(graphics, "Hold F", family, FontStyle.Regular, 10f,
                 new RectangleF(4f, 18f, 134f, 13f), White, 0f, true);
         }
     }
@@ -152,22 +152,22 @@ internal sealed class MiningHud : LayeredHud {
     private int textScale = 100;
     private Color accent = Amber;
 
-    internal MiningHud() : base("JumpGuide Mining Estimate", new Size(232, 32)) { }
+    internal MiningHud() : base("JumpGuide Mining Estimate", new Size(DesignWidth, 32)) { }
 
     /// <summary>
     /// Only a repaint happens here. A new size or text scale changes the window's size at the next
     /// ShowEstimate.
     /// </summary>
-    internal void SetAppearance(string style, int size, int letters, string color, string font) {
+    internal void SetAppearance(string style, int size, int textSize, string color, string font) {
         bool nextMinimal = IsMinimal(style);
         Color nextAccent = ParseAccent(color);
-        if (minimal == nextMinimal && scale == size && textScale == letters &&
+        if (minimal == nextMinimal && scale == size && textScale == textSize &&
                 accent == nextAccent && typeface == font) {
             return;
         }
         minimal = nextMinimal;
         scale = size;
-        textScale = letters;
+        textScale = textSize;
         accent = nextAccent;
         typeface = font;
         RefreshLayer();
@@ -230,7 +230,7 @@ internal sealed class MiningHud : LayeredHud {
     }
     protected override void PaintLayer(Bitmap bitmap) {
         using (Graphics graphics = Graphics.FromImage(bitmap))
-        using (FontFamily design = new FontFamily(
+        using (FontFamily family = new FontFamily(
             typeface == "mono" ? "Consolas" : typeface == "serif" ? "Georgia" : "Segoe UI")) {
             graphics.Clear(Color.Transparent);
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
@@ -240,10 +240,10 @@ internal sealed class MiningHud : LayeredHud {
             if (!minimal) DrawCard(graphics, DesignWidth, DesignHeight, accent);
             float textEm = textScale / 100f;
             float leftPadding = minimal ? 4f : 8f, topPadding = minimal ? 0f : 3f;
-            DrawGlyphs(graphics, title, design, FontStyle.Bold, 14f * textEm,
+            DrawGlyphs(graphics, title, family, FontStyle.Bold, 14f * textEm,
                 new RectangleF(leftPadding, topPadding + 2f * textEm,
                 DesignWidth - 2f * leftPadding, 15f * textEm), accent, 3.2f, true);
-            DrawGlyphs(graphics, detail, design, FontStyle.Bold, 11f * textEm,
+            DrawGlyphs(graphics, detail, family, FontStyle.Bold, 11f * textEm,
                 new RectangleF(leftPadding, topPadding + 17f * textEm,
                 DesignWidth - 2f * leftPadding, 13f * textEm), White, 2.8f, true);
         }
