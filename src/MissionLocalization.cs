@@ -198,7 +198,7 @@ internal sealed class MissionLocalization
                 Safely(() => EnglishConfig(ReadOptional(install.Config, ConfigLimit)) == null ? "english" : "") == "english";
             bool current = build != null && journal != null && build.version == journal.version &&
                 build.changelist == journal.changelist;
-            bool ready = available && supported != false && !running && !hasJournal;
+            bool ready = available && supported && !running && !hasJournal;
             bool canRestore = journal != null && !running && Directory.Exists(install.Path);
             string status;
             // Status checks run in this order, so a record that cannot be read outranks every

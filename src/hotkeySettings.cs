@@ -133,8 +133,7 @@ internal sealed class HotkeySettings {
         Slot slot = id == PositionId ? position : id == GlassId ? glass :
             id == HudId ? hud : null;
         if (slot == null || slot.Active == null || slot.Active.ForegroundOnly) return false;
-        IntPtr value = encoded;
-        long raw = value.ToInt64();
+        long raw = encoded.ToInt64();
         // The message value packs the key in the high word and the modifiers in the low word. For
         // example 0x00790002 gives key 0x79 with Control (2). Foreground-only bindings are never
         // registered, so they never match here.
@@ -207,8 +206,7 @@ internal sealed class HotkeySettings {
             // If the final registration under the slot id fails, the original binding is
             // registered again.
             if (probeCandidate != null && !Register(slot.Id, probeCandidate)) {
-                string failure = RegistrationError(probeCandidate);
-                return Restore(slot, originalActive, failure);
+                return Restore(slot, originalActive, RegistrationError(probeCandidate));
             }
             slot.Activate(probeCandidate);
         }
