@@ -377,7 +377,7 @@ internal sealed class CatalogUpdates : IDisposable
         {
             // A missing manifest means nothing is published, which gives "no-release" rather than
             // an error.
-            if (reply.StatusCode == System.Net.HttpStatusCode.NotFound)
+            if (reply.StatusCode == HttpStatusCode.NotFound)
             {
                 return null;
             }
@@ -453,7 +453,7 @@ internal sealed class CatalogUpdates : IDisposable
         long? length = reply.Content.Headers.ContentLength;
         // A missing Content-Length is allowed. The copy loop still enforces the limit, and for the
         // archive the exact byte count.
-        if (reply.StatusCode != System.Net.HttpStatusCode.OK || reply.Content.Headers.ContentEncoding.Count != 0 || (length.HasValue && (length.Value <= 0 || length.Value > limit || (exact.HasValue && length.Value != exact.Value))))
+        if (reply.StatusCode != HttpStatusCode.OK || reply.Content.Headers.ContentEncoding.Count != 0 || (length.HasValue && (length.Value <= 0 || length.Value > limit || (exact.HasValue && length.Value != exact.Value))))
         {
             throw new InvalidDataException("Unexpected catalog response.");
         }
@@ -525,16 +525,16 @@ internal sealed class CatalogUpdates : IDisposable
         {
             throw new InvalidDataException("Invalid catalog manifest.");
         }
-        string text2 = StringValue(data, "minAppVersion");
+        string versionText = StringValue(data, "minAppVersion");
         string hash = StringValue(data, "sha256");
         Version minimum;
-        if (!Version.TryParse(text2, out minimum) || minimum.Build < 0 || minimum.Revision != -1 || text2 != minimum.ToString(3) || hash == null || !HashFormat.IsMatch(hash))
+        if (!Version.TryParse(versionText, out minimum) || minimum.Build < 0 || minimum.Revision != -1 || versionText != minimum.ToString(3) || hash == null || !HashFormat.IsMatch(hash))
         {
             throw new InvalidDataException("Invalid catalog manifest.");
         }
         // The hash is stored in lower case, so package file names and SamePackage comparisons do
         // not depend on the server's casing.
-        return new Manifest { schema = 1, revision = revision, bytes = bytes, minAppVersion = text2, sha256 = hash.ToLowerInvariant() };
+        return new Manifest { schema = 1, revision = revision, bytes = bytes, minAppVersion = versionText, sha256 = hash.ToLowerInvariant() };
     }
 
     private static bool WholeNumber(Dictionary<string, object> data, string key, long max, out long number)
@@ -628,7 +628,7 @@ internal sealed class CatalogUpdates : IDisposable
                 string name = entry.FullName;
                 // Only known catalog names and atlas image names are accepted, each once, with a
                 // size from 1 byte up to EntryLimit and certain attribute bits clear.
-                if (!(Required.Contains(name) || name == ShopsFile || AtlasImage.IsMatch(name)) || entries.ContainsKey(name) || entry.Length <= 0 || entry.Length > EntryLimit || (entry.ExternalAttributes & (16 | 1024)) != 0 || ((entry.ExternalAttributes >> 16) & 61440) == 40960)
+                if (!(Required.Contains(name) || name == ShopsFile || AtlasImage.IsMatch(name)) || entries.ContainsKey(name) || entry.Length <= 0 || entry.Length > EntryLimit || (entry.ExternalAttributes & (int)(FileAttributes.Directory | FileAttributes.ReparsePoint)) != 0 || ((entry.ExternalAttributes >> 16) & 61440) == 40960)
                 {
                     throw new InvalidDataException("Unexpected file in the catalog archive.");
                 }
