@@ -95,10 +95,8 @@ internal static class StockLocalization
                 int fieldLength = nameLength + extraLength + U16(header, 32);
                 if (fieldLength > directoryEnd - stream.Position) throw InvalidArchive();
                 ReadBytes(stream, fields, 0, fieldLength);
-                /// <summary>
-                /// Comparing lengths first avoids decoding every name. The first matching entry is
-                /// returned.
-                /// </summary>
+                // Comparing lengths first avoids decoding every name. The first matching entry is
+                // returned.
                 if (nameLength == EntryName.Length && EntryMatches(fields, nameLength)) return ReadEntry(stream, header, fields, nameLength, extraLength, (long)directoryOffset);
             }
         }
