@@ -88,7 +88,7 @@ internal sealed class CatalogUpdates : IDisposable
         }
         confirmedManifest = TryReadManifest(store, confirmedPath);
         Manifest pending = TryPending();
-        long highest = (baselineManifest == null ? 0 : baselineManifest.revision);
+        long highest = baselineManifest == null ? 0 : baselineManifest.revision;
         long highestConfirmed = confirmedManifest != null && Compatible(confirmedManifest) ? confirmedManifest.revision : 0;
         // Pending data is only considered when it is newer than both the baseline and a compatible
         // confirmed revision. After ConfirmStartup the pending and confirmed revisions are equal,
